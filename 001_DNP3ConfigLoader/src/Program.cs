@@ -29,7 +29,7 @@ internal class Program
 
     private static string GetConfigFilePath()
     {
-        using RegistryKey rootKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Grid Protection Alliance\openPDC");
+        using RegistryKey rootKey = Registry.LocalMachine?.OpenSubKey(@"SOFTWARE\Grid Protection Alliance\openPDC");
         // Falls back to DefaultInstallPath when the registry key or its InstallPath value is
         // missing, giving e.g. C:\Program Files\openPDC\openPDC.exe.config.
         return Path.Combine(rootKey?.GetValue("InstallPath") as string ?? DefaultInstallPath, string.Format(ConfigFileNameTemplate, HostService));
@@ -45,7 +45,7 @@ internal class Program
         if (dataProviderString.Contains("System.Data.SQLite"))
             return "AssemblyName=Microsoft.Data.Sqlite; ConnectionType=Microsoft.Data.Sqlite.SqliteConnection";
         
-        if (dataProviderString.Contains("System.Data.SqlClient"))
+        if (dataProviderString.Contains("SqlClient"))
             return "AssemblyName=Microsoft.Data.SqlClient; ConnectionType=Microsoft.Data.SqlClient.SqlConnection";
 
         return dataProviderString;
@@ -70,15 +70,6 @@ internal class Program
         // A missing entry stops the run here, before any database work.
         ArgumentNullException.ThrowIfNull(connectionString, nameof(connectionString));
         
-        Dictionary<string, string> parsedString = connectionString.ParseKeyValuePairs();
-
-        // These two keys are added, or overwrite whatever the config file's connection string
-        // held.
-        parsedString["Trusted_Connection"] = "true";
-        parsedString["TrustServerCertificate"] = "true";
-
-        connectionString = parsedString.JoinKeyValuePairs();
-
         string dataProviderString = document
             .Descendants("systemSettings")
             .SelectMany(systemSettings => systemSettings.Elements("add"))
@@ -87,6 +78,18 @@ internal class Program
             .FirstOrDefault();
 
         ArgumentNullException.ThrowIfNull(dataProviderString, nameof(dataProviderString));
+
+        Dictionary<string, string> parsedString = connectionString.ParseKeyValuePairs();
+
+        // For SQL Server's provider these two keys are added, or overwrite whatever the config
+        // file's connection string held; other providers reject them.
+        if (dataProviderString.Contains("SqlClient"))
+        {
+            parsedString["Trusted_Connection"] = "true";
+            parsedString["TrustServerCertificate"] = "true";
+        }
+
+        connectionString = parsedString.JoinKeyValuePairs();
 
         return new AdoDataConnection(connectionString, GetCoreDataProviderString(dataProviderString));
     }

@@ -1,0 +1,22 @@
+#!/usr/bin/env bash
+# Stand-in host: lays out a working directory for the DNP3 configuration loader. On Linux the
+# program's fixed Windows paths are file names in its working directory: the config file is checked
+# under the install path as a directory and read as one file whose name holds a doubled backslash,
+# and the console is one file named as the program's console path.
+set -euo pipefail
+here=$(cd "$(dirname "$0")" && pwd)
+repo=$(cd "$here/../.." && pwd)
+dir=${1:?usage: layout.sh DIR}
+install='C:\Program Files\openPDC\'
+config='openPDC.exe.config'
+
+mkdir -p "$dir/$install"
+cd "$dir"
+cp "$here/host.config" "$install/$config"
+ln -sfn "$install/$config" "$install\\$config"
+cp "$here/console.sh" "${install}openPDCConsole.exe"
+chmod +x "${install}openPDCConsole.exe"
+rm -f host.db console-commands.log
+sqlite3 host.db < "$here/schema.sql"
+rm -rf template && cp -r "$repo/001_DNP3ConfigLoader/template" template
+cp "$here/cim-export.csv" DNP_openPDC_config_from_CIM.csv
