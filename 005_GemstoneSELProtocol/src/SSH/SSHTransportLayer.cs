@@ -10,6 +10,23 @@ namespace Gemstone.SELProtocol.SSH;
 public sealed class SSHTransportLayer
     : ITransportLayer
 {
+    #region [ Constructors ]
+
+    /// <summary>
+    /// Creates a new <see cref="SSHTransportLayer"/>.
+    /// </summary>
+    /// <param name="sshClient">The connected SSH client, which the transport owns from then on.</param>
+    /// <remarks>
+    /// The shell stream asks for no terminal, so bytes pass both ways as they are.
+    /// </remarks>
+    public SSHTransportLayer(SshClient sshClient)
+    {
+        SshClient = sshClient;
+        ShellStream = sshClient.CreateShellStreamNoTerminal();
+    }
+
+    #endregion
+
     #region [ Properties ]
 
     /// <inheritdoc />
@@ -34,7 +51,7 @@ public sealed class SSHTransportLayer
         ThrowIfDisposed();
 
         if (!SshClient.IsConnected)
-            return TransportLayerCode.ConnectionLost;
+            return ITransportLayer.EndOfStream;
 
         // Waits only when nothing is buffered, so data already present is read without delay.
         if (!ShellStream.DataAvailable)
@@ -48,14 +65,14 @@ public sealed class SSHTransportLayer
             // A wake-up without data still counts as a timeout, since DataAvailable is checked
             // again here.
             if (!ShellStream.DataAvailable)
-                return TransportLayerCode.Timeout;
+                return ITransportLayer.Timeout;
         }
 
         int count = ShellStream.Read(buffer);
 
         // With data reported available, a zero-byte read is taken as the stream having closed.
         if (count is 0)
-            return TransportLayerCode.ConnectionLost;
+            return ITransportLayer.EndOfStream;
 
         TraceHandler(buffer[..count]);
 

@@ -52,7 +52,7 @@ public sealed class SerialTransportLayer
         ThrowIfDisposed();
 
         if (!SerialPort.IsOpen)
-            return TransportLayerCode.ConnectionLost;
+            return ITransportLayer.EndOfStream;
 
         // SerialPort treats 0 as an immediate timeout, not an infinite one.
         SerialPort.ReadTimeout = (int)timeout.TotalMilliseconds;
@@ -75,7 +75,7 @@ public sealed class SerialTransportLayer
         }
         catch (TimeoutException)
         {
-            return TransportLayerCode.Timeout;
+            return ITransportLayer.Timeout;
         }
         finally
         {

@@ -19,6 +19,20 @@ public sealed class TelnetTransportLayer
 
     #endregion
 
+    #region [ Constructors ]
+
+    /// <summary>
+    /// Creates a new <see cref="TelnetTransportLayer"/>.
+    /// </summary>
+    /// <param name="tcpClient">The connected TCP client, which the transport owns from then on.</param>
+    public TelnetTransportLayer(TcpClient tcpClient)
+    {
+        TcpClient = tcpClient;
+        AcknowledgedModes = [];
+    }
+
+    #endregion
+
     #region [ Properties ]
 
     /// <inheritdoc />
@@ -48,7 +62,7 @@ public sealed class TelnetTransportLayer
         ThrowIfDisposed();
 
         if (!TcpClient.Connected)
-            return TransportLayerCode.ConnectionLost;
+            return ITransportLayer.EndOfStream;
 
         // Zero is passed through as an infinite socket timeout, so a zero TimeSpan blocks rather
         // than polls.
@@ -57,10 +71,14 @@ public sealed class TelnetTransportLayer
         int bytesReceived = TcpClient.Client.Receive(buffer, SocketFlags.None, out SocketError error);
 
         if (error is SocketError.TimedOut)
-            return TransportLayerCode.Timeout;
+            return ITransportLayer.Timeout;
 
         if (error is not SocketError.Success)
             throw new SocketException((int)error);
+
+        // A receive of zero bytes means the peer closed the connection.
+        if (bytesReceived is 0)
+            return ITransportLayer.EndOfStream;
 
         // Command bytes are stripped in place, so the count traced and returned can be smaller
         // than bytesReceived, and can be zero when a receive held only negotiation.
@@ -149,13 +167,11 @@ public sealed class TelnetTransportLayer
                 bool resetCommand = UpdateAcknowledgedModes(CurrentCommand, option);
 
                 if (resetCommand)
-                {
                     SendResponse(CurrentCommand, option);
-                    // While the mode says no acknowledgement is due, the state stays on the same
-                    // command, so further bytes are taken as options of that command until one
-                    // triggers a reply.
-                    CurrentCommand = 0;
-                }
+
+                // The option byte ends the command whether or not a reply is due, so the bytes
+                // after it are data again.
+                CurrentCommand = 0;
             }
             else if ((TelnetCommand)b is TelnetCommand.IAC)
             {
