@@ -6,6 +6,8 @@ cd "$(dirname "$0")"
 
 missing=()
 command -v sqlite3 >/dev/null || missing+=(sqlite3)
+command -v socat >/dev/null || missing+=(socat)
+[ -x /usr/sbin/sshd ] || missing+=(openssh-server)
 if ((${#missing[@]})); then
     apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
 fi

@@ -6,6 +6,10 @@
 //                             per connection; prints "listening on 127.0.0.1:PORT", then one line
 //                             per transparent connection opened or closed
 //   SELDevice --stdio         serves its standard input and output; the log goes to standard error
+//   SELDevice --stdio --modem [--busy NUMBER]
+//                             the same behind a Hayes modem: echo off, OK to each AT command,
+//                             BUSY to ATDT of the busy number, CONNECT 9600 to any other, then the
+//                             device
 //
 // The devices: RELAY (passwords ACC OTTER, BAC BREAKER, PAC PROTECT, AAC AUTO, OAC OUTPUT, 2AC TAIL,
 // CAL CALIBRATE) with port 2 to FEEDER and port 3 blocked by its NOCONN bit; FEEDER (ACC FEED, 2AC
@@ -25,15 +29,16 @@ Profile relay = new("RELAY", new()
     ["OAC"] = "OUTPUT", ["2AC"] = "TAIL", ["CAL"] = "CALIBRATE"
 }, new() { [2] = feeder, [3] = null });
 
-if (args is ["--stdio"])
+if (args is ["--stdio", ..])
 {
     Stream input = Console.OpenStandardInput();
     Stream output = Console.OpenStandardOutput();
     Device device = new(relay, text => Write(output, text), Console.Error.WriteLine);
+    Action<char> receive = args is [_, "--modem", ..] ? new Modem(device, text => Write(output, text), args is [_, _, "--busy", string busy] ? busy : null).Receive : device.Receive;
     int value;
 
     while ((value = input.ReadByte()) >= 0)
-        device.Receive((char)value);
+        receive((char)value);
 
     return 0;
 }
@@ -230,6 +235,43 @@ namespace SELDevice
         /// </summary>
         private static string Checksummed(string line) =>
             $"{line},\"{(ushort)(line + ",").Sum(c => c):X4}\"";
+    }
+
+    /// <summary>
+    /// A Hayes modem in front of the device: answers AT command lines with verbose result codes
+    /// until a dial connects, then hands every character to the device.
+    /// </summary>
+    internal sealed class Modem(Device device, Action<string> output, string? busyNumber)
+    {
+        private readonly StringBuilder m_line = new();
+        private bool m_connected;
+
+        public void Receive(char c)
+        {
+            if (m_connected)
+            {
+                device.Receive(c);
+                return;
+            }
+
+            if (c != '\r')
+            {
+                m_line.Append(c);
+                return;
+            }
+
+            string command = m_line.ToString().Trim().ToUpperInvariant();
+            m_line.Clear();
+
+            if (!command.StartsWith("ATDT", StringComparison.Ordinal))
+            {
+                output(command.StartsWith("AT", StringComparison.Ordinal) ? "\r\nOK\r\n" : "\r\nERROR\r\n");
+                return;
+            }
+
+            m_connected = command[4..] != busyNumber;
+            output(m_connected ? "\r\nCONNECT 9600\r\n" : "\r\nBUSY\r\n");
+        }
     }
 
     /// <summary>
