@@ -773,6 +773,11 @@ public class IONDataStream : IIONBinaryImage
             index += KeyData.ParseBinaryImage(buffer, index, length - (index - startIndex));
         }
 
+        // A stream that ends with its window rather than a terminator holds its last value only in
+        // KeyData, so it joins the collected values here.
+        if (values is not null && index - startIndex >= length && KeyData is not null)
+            values.Add(KeyData);
+
         // When recognized structures are detected, the nested structures are encoded like "d4 05 1a 59 5f 78 46 f1 9b e0 d6 a3 75 97 01 ..."
         // This is indeed hard to nest multiple list structures this way, so IONS uses a terminating byte sequence for structure arrays 
         // (i.e., a contiguous stream of encoded structures) -- however this byte sequence conflicts with the clean implementation of

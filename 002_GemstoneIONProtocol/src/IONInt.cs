@@ -78,7 +78,7 @@ public struct IONInt : IIONFixedSizeValue
     /// <returns>The <see cref="IONInt"/> with value <paramref name="value"/>.</returns>
     public static implicit operator IONInt(short value)
     {
-        return new IONInt(value);
+        return new IONInt((int)value);
     }
 
     /// <summary>
@@ -88,7 +88,7 @@ public struct IONInt : IIONFixedSizeValue
     /// <returns>The <see cref="IONInt"/> with value <paramref name="value"/>.</returns>
     public static implicit operator IONInt(sbyte value)
     {
-        return new IONInt(value);
+        return new IONInt((int)value);
     }
 
     /// <summary>

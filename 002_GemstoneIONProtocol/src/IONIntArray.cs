@@ -200,7 +200,7 @@ public class IONIntArray : IONNativeTypeArrayBase<IONInt>, IIONIntegerArray
     /// <returns><paramref name="value"/> as the requested type.</returns>
     public static implicit operator IONIntArray(short[] value)
     {
-        return new IONIntArray(value != null ? value.Select(item => new IONInt(item)).ToList() : null);
+        return new IONIntArray(value != null ? value.Select(item => new IONInt((int)item)).ToList() : null);
     }
 
     /// <summary>
@@ -210,7 +210,7 @@ public class IONIntArray : IONNativeTypeArrayBase<IONInt>, IIONIntegerArray
     /// <returns><paramref name="value"/> as the requested type.</returns>
     public static implicit operator IONIntArray(sbyte[] value)
     {
-        return new IONIntArray(value != null ? value.Select(item => new IONInt(item)).ToList() : null);
+        return new IONIntArray(value != null ? value.Select(item => new IONInt((int)item)).ToList() : null);
     }
 
     /// <summary>

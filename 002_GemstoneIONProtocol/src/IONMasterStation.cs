@@ -832,7 +832,7 @@ public class IONMasterStation : IDisposable
                 return;
 
             // We expect the reception of a master station data stream message
-            if (message.MessageType != IONApplicationLayerHeader.IONMessageOpcodeType.MessageContent)
+            if (message.MessageType != IONMessageType.DataStream)
             {
                 OnStatusMessage(this, $"WARNING: {message.MessageType} unexpected at master station.");
                 return;

@@ -57,13 +57,13 @@ public readonly struct IONNumeric : IIONNativeType
     /// Initializes a new instance of the <see cref="IONNumeric"/> structure.
     /// </summary>
     /// <param name="value">The value of the element.</param>
-    public IONNumeric(short value) => m_value = new IONInt(value);
+    public IONNumeric(short value) => m_value = new IONInt((int)value);
 
     /// <summary>
     /// Initializes a new instance of the <see cref="IONNumeric"/> structure.
     /// </summary>
     /// <param name="value">The value of the element.</param>
-    public IONNumeric(sbyte value) => m_value = new IONInt(value);
+    public IONNumeric(sbyte value) => m_value = new IONInt((int)value);
 
     /// <summary>
     /// Initializes a new instance of the <see cref="IONNumeric"/> structure.

@@ -1,0 +1,38 @@
+using System.Collections.Generic;
+
+namespace Gemstone.IONProtocol;
+
+/// <summary>
+/// Represents an array of <see cref="IONBool"/>; like a single boolean's, its elements take no bytes.
+/// </summary>
+public class IONBoolArray : IONNativeTypeArrayBase<IONBool>
+{
+    /// <summary>
+    /// Creates a new <see cref="IONBoolArray"/>.
+    /// </summary>
+    /// <param name="length">The number of elements.</param>
+    public IONBoolArray(int length) : base(length) { }
+
+    /// <summary>
+    /// Creates a new <see cref="IONBoolArray"/>.
+    /// </summary>
+    /// <param name="value">The elements.</param>
+    public IONBoolArray(IReadOnlyList<IONBool> value) : base(value) { }
+
+    /// <summary>
+    /// Creates a new <see cref="IONBoolArray"/>.
+    /// </summary>
+    /// <param name="value">The elements.</param>
+    public IONBoolArray(IReadOnlyList<bool> value) : base(Cast(value, IONBool.Convert)) { }
+
+    /// <summary>
+    /// Implicitly casts a <see cref="IONBool"/> array as an <see cref="IONBoolArray"/>.
+    /// </summary>
+    public static implicit operator IONBoolArray(IONBool[] value) => new(value);
+
+    /// <inheritdoc />
+    public override IONType Type => IONType.BoolArray;
+
+    /// <inheritdoc />
+    public override int ElementSize => 0;
+}
