@@ -446,18 +446,20 @@ public class IONMasterStation : IDisposable
         if (isAlphaNumeric)
             m_password |= 0x8000000000000000;
 
-        m_frameParser?.Start();
-        // Initiate a connection - we attempt to stay connected
-        // when possible and use auto-reconnect functions of client
-        client.ConnectAsync();
         // A fresh token source is needed each time, because Disconnect cancels the old one and
         // EnqueueProgramRequest refuses work while it is cancelled. The previous source is
-        // replaced without being disposed.
+        // replaced without being disposed. It and the padding are ready before the client starts,
+        // since the first connection queues the feature manager's program at once.
         Interlocked.Exchange(ref m_cancellationTokenSource, new CancellationTokenSource());
         m_executeProgramRequests.CancellationToken = m_cancellationTokenSource.Token;
 
         // Pre-calculate padding bytes
         m_padding = Enumerable.Repeat(PaddingByte, PaddingByteCount).ToArray();
+
+        m_frameParser?.Start();
+        // Initiate a connection - we attempt to stay connected
+        // when possible and use auto-reconnect functions of client
+        client.ConnectAsync();
     }
 
     /// <summary>
@@ -755,8 +757,7 @@ public class IONMasterStation : IDisposable
         }
 
         // DynamicInvoke receives null when conversion fails. For a callback whose first parameter
-        // is a value type, such as ReadParent's ushort, a null argument is passed as that type's
-        // default value.
+        // is a value type, a null argument is passed as that type's default value.
         callback.DynamicInvoke(decodedValue, processingException);
     }
 
@@ -1306,7 +1307,8 @@ public class IONMasterStation : IDisposable
     /// commonly reference a manager class instance.
     /// </param>
     public void ReadParent(ushort handle, Action<ushort, Exception?> callback) => 
-        EnqueueProgramRequest(CreateProgram(handle, IONMethod.ReadParent), callback);
+        // The device answers an IONUInt, which the queued callback takes and hands on as the handle.
+        EnqueueProgramRequest(CreateProgram(handle, IONMethod.ReadParent), (IONUInt? parent, Exception? ex) => callback((ushort)(parent?.Value ?? 0), ex));
 
     /// <summary>
     /// Determines if object for the specified <paramref name="handle"/> is managed by another object.

@@ -8,4 +8,5 @@ exec 3< <(exec dotnet "$repo/stubs/SELDevice/bin/run/SELDevice.dll" --telnet 0)
 device=$!
 trap 'kill $device' EXIT
 read -r _ _ address <&3
-dotnet run --project "$repo/examples/SELExample" -- "hostname=${address%:*}; port=${address##*:}; passwordLevel1=OTTER; passwordLevel2=TAIL; timeout=5" "${@:-ID}"
+dotnet build "$repo/examples/SELExample" -v q -nologo >/dev/null
+dotnet run --no-build --project "$repo/examples/SELExample" -- "hostname=${address%:*}; port=${address##*:}; passwordLevel1=OTTER; passwordLevel2=TAIL; timeout=5" "${@:-ID}"
