@@ -6,6 +6,8 @@
 //
 //   IONDevice --tcp PORT   serves TCP on 127.0.0.1 (port 0 takes a free one) and prints
 //                          "listening on 127.0.0.1:PORT"
+//   IONDevice --stdio      serves its standard input and output (a serial line through a pty
+//                          pair); the log goes to standard error
 //
 // Accepted passwords: none, 1234, and the alphanumeric ION1 with user USER05. The table:
 //   numeric registers 0x4000 = 120.5, 0x4001 = 60.01, 0x4002 = 42 (IONFloat)
@@ -23,9 +25,17 @@ using Gemstone.IONProtocol.IONStructureTypes;
 using Gemstone.IONProtocol.IONTransport;
 using IONDevice;
 
+DeviceTable table = new();
+
+if (args is ["--stdio"])
+{
+    new Session(Console.OpenStandardInput(), Console.OpenStandardOutput(), table, Console.Error.WriteLine).Run();
+    return 0;
+}
+
 if (args is not ["--tcp", string portText])
 {
-    Console.Error.WriteLine("usage: IONDevice --tcp PORT");
+    Console.Error.WriteLine("usage: IONDevice --tcp PORT | --stdio");
     return 2;
 }
 
@@ -33,12 +43,11 @@ TcpListener listener = new(IPAddress.Loopback, int.Parse(portText));
 listener.Start();
 Console.WriteLine($"listening on 127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
 
-DeviceTable table = new();
-
 while (true)
 {
     TcpClient client = await listener.AcceptTcpClientAsync();
-    _ = Task.Run(() => new Session(client.GetStream(), table).Run());
+    NetworkStream stream = client.GetStream();
+    _ = Task.Run(() => new Session(stream, stream, table, Console.WriteLine).Run());
 }
 
 namespace IONDevice
@@ -72,7 +81,7 @@ namespace IONDevice
     /// <summary>
     /// One connection: frames in, replies out.
     /// </summary>
-    internal sealed class Session(Stream stream, DeviceTable table)
+    internal sealed class Session(Stream input, Stream output, DeviceTable table, Action<string> log)
     {
         private readonly IONFrameParser m_parser = new();
 
@@ -80,7 +89,7 @@ namespace IONDevice
         {
             m_parser.SendAcknowledgment += (_, e) => Send(e.Argument.BinaryImage);
             m_parser.ReceivedApplicationLayerMessage += (_, e) => Answer(e.Argument);
-            m_parser.ParsingException += (_, e) => Console.WriteLine($"parsing exception: {e.Argument.Message}");
+            m_parser.ParsingException += (_, e) => log($"parsing exception: {e.Argument.Message}");
             m_parser.Start();
 
             byte[] buffer = new byte[4096];
@@ -88,14 +97,14 @@ namespace IONDevice
 
             try
             {
-                while ((count = stream.Read(buffer)) > 0)
+                while ((count = input.Read(buffer)) > 0)
                     m_parser.Write(buffer, 0, count);
             }
             catch (IOException)
             {
             }
 
-            stream.Dispose();
+            input.Dispose();
         }
 
         private void Answer(IIONApplicationLayer message)
@@ -176,10 +185,10 @@ namespace IONDevice
 
         private void Send(byte[] bytes)
         {
-            lock (stream)
+            lock (output)
             {
-                stream.Write(bytes);
-                stream.Flush();
+                output.Write(bytes);
+                output.Flush();
             }
         }
     }

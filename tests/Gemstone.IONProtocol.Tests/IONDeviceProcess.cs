@@ -26,9 +26,14 @@ public sealed class IONDeviceProcess : IDisposable
     /// <summary>
     /// Connects a master station with the given credentials and waits until its feature manager is read.
     /// </summary>
-    public async Task<IONMasterStation> ConnectAsync(string credentials = "password=1234")
+    public Task<IONMasterStation> ConnectAsync(string credentials = "password=1234") =>
+        ConnectAsync(new IONMasterStation { ConnectionString = $"server=127.0.0.1:{Port}; {credentials}", ResponseFrameTimeout = 5000 });
+
+    /// <summary>
+    /// Connects the master station and waits until its feature manager is read.
+    /// </summary>
+    public static async Task<IONMasterStation> ConnectAsync(IONMasterStation station)
     {
-        IONMasterStation station = new() { ConnectionString = $"server=127.0.0.1:{Port}; {credentials}", ResponseFrameTimeout = 5000 };
         TaskCompletionSource connected = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
         station.ConnectionEstablished += (_, _) => connected.TrySetResult();

@@ -1,5 +1,6 @@
 using System.IO.Ports;
 using Gemstone.SELProtocol.SSH;
+using Gemstone.Tests;
 using Renci.SshNet;
 
 namespace Gemstone.SELProtocol.Tests;

@@ -91,6 +91,7 @@ namespace Gemstone.Communication
             return Enum.Parse<TransportProtocol>(settings.GetValueOrDefault("protocol", nameof(TransportProtocol.TCP)), true) switch
             {
                 TransportProtocol.TCP => new TcpClient(connectionString),
+                TransportProtocol.Serial => new SerialClient(connectionString),
                 var protocol => throw new NotSupportedException($"{protocol} client is not available")
             };
         }

@@ -2,22 +2,26 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 
-namespace Gemstone.SELProtocol.Tests;
+namespace Gemstone.Tests;
 
 /// <summary>
-/// Runs the stand-in SEL device behind real local peers: Debian's sshd and socat.
+/// Runs a stand-in device program (on its standard input and output) behind real local peers:
+/// Debian's sshd and socat.
 /// </summary>
 public abstract class LocalPeer : IDisposable
 {
-    protected LocalPeer()
+    protected LocalPeer(string device)
     {
         // World-readable, so the SSH user can run the device from here too.
-        Directory = Path.Combine(Path.GetTempPath(), $"seldevice-{Guid.NewGuid():N}");
+        Device = device;
+        Directory = Path.Combine(Path.GetTempPath(), $"{device.ToLowerInvariant()}-{Guid.NewGuid():N}");
         System.IO.Directory.CreateDirectory(Directory);
 
-        foreach (string file in System.IO.Directory.GetFiles(AppContext.BaseDirectory, "SELDevice.*"))
+        foreach (string file in System.IO.Directory.GetFiles(AppContext.BaseDirectory, $"{device}.*").Concat(System.IO.Directory.GetFiles(AppContext.BaseDirectory, "Gemstone.*.dll")))
             File.Copy(file, Path.Combine(Directory, Path.GetFileName(file)));
     }
+
+    protected string Device { get; }
 
     protected string Directory { get; }
 
@@ -27,7 +31,7 @@ public abstract class LocalPeer : IDisposable
     /// The stand-in device's command line with the given options.
     /// </summary>
     protected string DeviceCommand(string options) =>
-        $"{Environment.ProcessPath ?? "dotnet"} {Path.Combine(Directory, "SELDevice.dll")} --stdio {options}";
+        $"{Environment.ProcessPath ?? "dotnet"} {Path.Combine(Directory, $"{Device}.dll")} --stdio {options}".TrimEnd();
 
     protected static void Run(string fileName, params string[] arguments)
     {
@@ -64,14 +68,14 @@ public abstract class LocalPeer : IDisposable
 
 /// <summary>
 /// An sshd on a free port of 127.0.0.1 with its own config and host key, letting a dedicated local
-/// user in by password, whose forced command is the stand-in device on its standard input and output.
+/// user in by password, whose forced command is the stand-in SEL device on its standard input and output.
 /// </summary>
 public sealed class SshPeer : LocalPeer
 {
     public const string UserName = "seldevice";
     public const string Password = "Relay-Test-7";
 
-    public SshPeer()
+    public SshPeer() : base("SELDevice")
     {
         using (TcpListener listener = new(IPAddress.Loopback, 0))
         {
@@ -134,14 +138,14 @@ public sealed class SshPeer : LocalPeer
 }
 
 /// <summary>
-/// A socat pty pair (raw, no echo) with the stand-in device, behind its modem front end when asked,
-/// on one end; <see cref="PortName"/> is the other.
+/// A socat pty pair (raw, no echo) with a stand-in device, with the given options (the SEL device's
+/// modem front end), on one end; <see cref="PortName"/> is the other.
 /// </summary>
 public sealed class SerialPeer : LocalPeer
 {
-    public SerialPeer(string deviceOptions = "")
+    public SerialPeer(string deviceOptions = "", string device = "SELDevice") : base(device)
     {
-        PortName = Path.Combine(Directory, "ttySEL");
+        PortName = Path.Combine(Directory, "tty");
         Peer = Process.Start(new ProcessStartInfo("socat", [$"pty,raw,echo=0,link={PortName}", $"EXEC:{DeviceCommand(deviceOptions)}"]));
         WaitFor(() => File.Exists(PortName), "socat");
     }
