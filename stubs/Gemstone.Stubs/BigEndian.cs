@@ -10,9 +10,19 @@ namespace Gemstone;
 /// </summary>
 public static class BigEndian
 {
-    public static byte[] GetBytes(ushort value) => CopyBytes(value, new byte[2]);
+    public static byte[] GetBytes(ushort value)
+    {
+        byte[] buffer = new byte[2];
+        BinaryPrimitives.WriteUInt16BigEndian(buffer, value);
+        return buffer;
+    }
 
-    public static byte[] GetBytes(uint value) => CopyBytes(value, new byte[4]);
+    public static byte[] GetBytes(uint value)
+    {
+        byte[] buffer = new byte[4];
+        BinaryPrimitives.WriteUInt32BigEndian(buffer, value);
+        return buffer;
+    }
 
     public static byte[] GetBytes(ulong value)
     {
@@ -64,17 +74,5 @@ public static class BigEndian
     {
         BinaryPrimitives.WriteSingleBigEndian(buffer.AsSpan(startIndex), value);
         return 4;
-    }
-
-    private static byte[] CopyBytes(ushort value, byte[] buffer)
-    {
-        CopyBytes(value, buffer, 0);
-        return buffer;
-    }
-
-    private static byte[] CopyBytes(uint value, byte[] buffer)
-    {
-        CopyBytes(value, buffer, 0);
-        return buffer;
     }
 }

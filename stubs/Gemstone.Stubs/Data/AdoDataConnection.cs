@@ -54,7 +54,7 @@ public class AdoDataConnection : IDisposable
     /// <summary>
     /// Gets the open connection.
     /// </summary>
-    public DbConnection Connection { get; }
+    private DbConnection Connection { get; }
 
     /// <summary>
     /// Gets the kind of database, from the connection's type.
@@ -102,7 +102,7 @@ public class AdoDataConnection : IDisposable
     /// <summary>
     /// SQLite keeps GUIDs as text, as the configuration schema declares them.
     /// </summary>
-    internal object ToDatabaseValue(object? value) => value switch
+    private object ToDatabaseValue(object? value) => value switch
     {
         null => DBNull.Value,
         Guid guid when DatabaseType == DatabaseType.SQLite => guid.ToString(),

@@ -8,9 +8,6 @@ namespace Gemstone.Numeric
     /// </summary>
     public readonly struct Int24(int value)
     {
-        public const int MaxValue = 0x7FFFFF;
-        public const int MinValue = -0x800000;
-
         // The low 24 bits, sign-extended.
         private readonly int m_value = value << 8 >> 8;
 
@@ -26,10 +23,8 @@ namespace Gemstone.Numeric
     /// </summary>
     public readonly struct UInt24(uint value)
     {
-        public const uint MaxValue = 0xFFFFFF;
-
         // The low 24 bits.
-        private readonly uint m_value = value & MaxValue;
+        private readonly uint m_value = value & 0xFFFFFF;
 
         public static explicit operator uint(UInt24 value) => value.m_value;
 
