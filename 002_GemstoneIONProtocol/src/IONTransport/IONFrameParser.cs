@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using Gemstone.ArrayExtensions;
 using Gemstone.EventHandlerExtensions;
 
@@ -118,7 +119,7 @@ public class IONFrameParser : IDisposable
     {
         frame = null;
         byte[] sync = ProtocolSyncBytes;
-        int start = IndexOfSync(sync);
+        int start = CollectionsMarshal.AsSpan(m_received).IndexOf(sync);
 
         if (start != 0)
         {
@@ -159,17 +160,6 @@ public class IONFrameParser : IDisposable
         return true;
     }
 
-    private int IndexOfSync(byte[] sync)
-    {
-        for (int i = 0; i + sync.Length <= m_received.Count; i++)
-        {
-            if (m_received[i] == sync[0] && m_received[i + 1] == sync[1])
-                return i;
-        }
-
-        return -1;
-    }
-
     private void ProcessFrame(byte[]? frame)
     {
         // A dropped false sync leaves nothing to process.
@@ -180,7 +170,8 @@ public class IONFrameParser : IDisposable
         {
             int payloadLength = frame.Length - IONFrameCollection.HeaderLength - IONFrameCollection.ChecksumLength;
             ushort checksum = (ushort)(frame[^2] << 8 | frame[^1]);
-            ushort computed = IONFrameCollection.Checksum(frame.AsSpan(2, IONFrameCollection.HeaderLength - 2 + payloadLength));
+            int syncLength = ProtocolSyncBytes.Length;
+            ushort computed = IONFrameCollection.Checksum(frame.AsSpan(syncLength, IONFrameCollection.HeaderLength - syncLength + payloadLength));
 
             if (checksum != computed)
                 throw new InvalidDataException($"Frame checksum mismatch - computed: 0x{computed:X4}, received: 0x{checksum:X4}");
