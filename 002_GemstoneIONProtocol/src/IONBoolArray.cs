@@ -3,7 +3,8 @@ using System.Collections.Generic;
 namespace Gemstone.IONProtocol;
 
 /// <summary>
-/// Represents an array of <see cref="IONBool"/>; like a single boolean's, its elements take no bytes.
+/// Represents an array of <see cref="IONBool"/>. Unlike a single boolean, whose value travels in the
+/// key flags, each element takes one byte on the wire: 0 for false, 1 for true.
 /// </summary>
 public class IONBoolArray : IONNativeTypeArrayBase<IONBool>
 {
@@ -34,5 +35,19 @@ public class IONBoolArray : IONNativeTypeArrayBase<IONBool>
     public override IONType Type => IONType.BoolArray;
 
     /// <inheritdoc />
-    public override int ElementSize => 0;
+    public override int ElementSize => 1;
+
+    /// <inheritdoc />
+    protected override int GenerateElementImage(ref IONBool element, byte[] buffer, int index)
+    {
+        buffer[index] = (byte)(element ? 1 : 0);
+        return 1;
+    }
+
+    /// <inheritdoc />
+    protected override int ParseElementImage(ref IONBool element, byte[] buffer, int startIndex, int length)
+    {
+        element = buffer[startIndex] != 0;
+        return 1;
+    }
 }

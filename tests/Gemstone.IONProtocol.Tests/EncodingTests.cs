@@ -88,6 +88,11 @@ public class EncodingTests
         IONIntArray integers = new([1, -200, 70000]);
         Assert.Equal([0x6D, 0x39, 0x00, 0x00, 0x01, 0xFF, 0xFF, 0x38, 0x01, 0x11, 0x70], Stream(integers));
         Assert.Equal([1, -200, 70000], (int[])(IONIntArray)Parse(Stream(integers))!);
+
+        // Booleans in an array take a byte each, unlike a lone boolean.
+        IONBoolArray booleans = new([true, false, true]);
+        Assert.Equal([0x68, 0x33, 0x01, 0x00, 0x01], Stream(booleans));
+        Assert.Equal([true, false, true], ((IONBoolArray)Parse(Stream(booleans))!).Select(element => element.Value));
     }
 
     [Fact]
