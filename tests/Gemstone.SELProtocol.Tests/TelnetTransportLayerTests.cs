@@ -60,6 +60,10 @@ public sealed class TelnetTransportLayerTests : IDisposable
         m_peer.Send([IAC, WILL, 1, IAC, WILL, 1, (byte)'A', (byte)'B', (byte)'C']);
 
         Assert.Equal("ABC", Encoding.ASCII.GetString(ReadData(3)));
+
+        // The repeat leaves the option's state as it was, so it is answered once, not twice.
+        Assert.Equal([IAC, DONT, 1], Receive(3));
+        Assert.False(m_peer.Poll(TimeSpan.FromMilliseconds(200), SelectMode.SelectRead));
     }
 
     [Fact]
