@@ -45,7 +45,7 @@ internal class Program
         if (dataProviderString.Contains("System.Data.SQLite"))
             return "AssemblyName=Microsoft.Data.Sqlite; ConnectionType=Microsoft.Data.Sqlite.SqliteConnection";
         
-        if (dataProviderString.Contains("SqlClient"))
+        if (dataProviderString.Contains("System.Data.SqlClient"))
             return "AssemblyName=Microsoft.Data.SqlClient; ConnectionType=Microsoft.Data.SqlClient.SqlConnection";
 
         return dataProviderString;
