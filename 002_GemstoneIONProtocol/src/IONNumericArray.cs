@@ -355,7 +355,7 @@ public class IONNumericArray : IONNativeTypeArrayBase<IONNumeric>, IIONIntegerAr
     /// <inheritdoc />
     public override int ElementSize => BaseType switch
     {
-        IONType.BoolArray => 0,
+        IONType.BoolArray => 1,
         IONType.FloatArray => 4,
         IONType.IntArray => m_elementSize ?? ComputeElementSize(),
         IONType.UIntArray => m_elementSize ?? ComputeElementSize(),
@@ -404,8 +404,15 @@ public class IONNumericArray : IONNativeTypeArrayBase<IONNumeric>, IIONIntegerAr
         if (element.BaseType != ElementType)
             throw new InvalidOperationException("Unable to generate binary image for numeric array with mixed types");
 
+        // A bool takes one byte, 0 or 1, as in an IONBoolArray.
+        if (ElementType == IONType.Bool)
+        {
+            buffer[index] = (byte)(element ? 1 : 0);
+            return 1;
+        }
+
         // Forces every element to the common width; for integers this is the largest element's
-        // length, for floats 4 and for bools 0.
+        // length, and for floats 4.
         element.BinaryLength = ElementSize;
 
         return base.GenerateElementImage(ref element, buffer, index);

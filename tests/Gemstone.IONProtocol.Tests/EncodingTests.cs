@@ -93,6 +93,7 @@ public class EncodingTests
         IONBoolArray booleans = new([true, false, true]);
         Assert.Equal([0x68, 0x33, 0x01, 0x00, 0x01], Stream(booleans));
         Assert.Equal([true, false, true], ((IONBoolArray)Parse(Stream(booleans))!).Select(element => element.Value));
+        Assert.Equal(Stream(booleans), Stream((IONNumericArray)booleans));
     }
 
     [Fact]
