@@ -35,9 +35,9 @@ public class IONIntArray : IONNativeTypeArrayBase<IONInt>, IIONIntegerArray
     /// <param name="value">List of <see cref="IONInt"/> elements used to populate <see cref="IONArrayBase{TElement}.Items"/>.</param>
     public IONIntArray(IReadOnlyList<IONInt> value) : base(value)
     {
-        // The result is discarded, so m_elementSize stays unset and the size is computed from the
-        // elements.
-        GetElementSize(value);
+        // A source integer array that declares a size passes it on; otherwise the size is computed
+        // from the elements.
+        m_elementSize = GetElementSize(value);
     }
 
     /// <summary>

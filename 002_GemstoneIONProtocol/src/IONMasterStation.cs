@@ -468,15 +468,19 @@ public class IONMasterStation : IDisposable
     /// </summary>
     public void Disconnect()
     {
-        // When the client is not connected, this returns early and does nothing. That includes a
-        // client still trying to reconnect, whose token and queue are left as they are.
-        if (!IsConnected)
+        // Without a client, before Connect, there is nothing to do. A client still trying to
+        // connect or reconnect is stopped like a connected one.
+        if (m_client is null)
             return;
 
         // The token is cancelled first so the executor stops re-queuing work before the queue is
-        // emptied and the client is closed.
+        // emptied, each queued request's callback told of the cancellation, and the client is
+        // closed.
         m_cancellationTokenSource?.Cancel();
-        m_programRequests.Clear();
+
+        while (m_programRequests.TryDequeue(out (IONProgram Program, Delegate Callback, int Timeout) request))
+            request.Callback.DynamicInvoke(default, new OperationCanceledException());
+
         m_client?.Disconnect();
         m_frameParser?.Stop();
         m_featureManager = null;
@@ -716,11 +720,11 @@ public class IONMasterStation : IDisposable
         ProgramExecutionTimer = null;
 
         // The callback order matters. Cancellation wins over everything, then the
-        // retries-exhausted case, then a value, then an exception. When a timeout and a real value
-        // both occur, the value is only delivered if a retry still remained.
+        // retries-exhausted case, in which the last attempt brought neither a value nor an
+        // exception, then a value, then an exception.
         if (cancellation.IsCancellationRequested)
             callback.DynamicInvoke(default, new OperationCanceledException());
-        else if (iterations > MaxRetries)
+        else if (iterations > MaxRetries && value is null && exception is null)
             callback.DynamicInvoke(default, new TimeoutException());
         else if (value is not null)
             InvokeCallbackWithValue(program, callback, value);
@@ -808,8 +812,13 @@ public class IONMasterStation : IDisposable
         }
         else
         {
-            // Only write data to parser starting with valid sync byte
+            // Only write data to parser starting with valid sync byte; a chunk with no sync bytes
+            // at its start continues a frame and is written whole
             int readOffset = data.IndexOfSequence(m_frameParser.ProtocolSyncBytes, offset, 3);
+
+            if (readOffset < 0)
+                readOffset = offset;
+
             m_frameParser.Write(data, readOffset, length - (readOffset - offset));
         }
     }

@@ -373,6 +373,7 @@ public class IONNumericArray : IONNativeTypeArrayBase<IONNumeric>, IIONIntegerAr
     protected override int GenerateBodyImage(byte[] buffer, int startIndex)
     {
         // Precompute ElementSize for integer arrays since we need it for encoding
+        int? temp = m_elementSize;
         m_elementSize = ElementSize;
 
         // The element size is cached only for the duration of this encode, so each element is
@@ -385,9 +386,9 @@ public class IONNumericArray : IONNativeTypeArrayBase<IONNumeric>, IIONIntegerAr
         }
         finally
         {
-            // Cleared even when encoding throws, so a later change to the elements is not encoded
-            // with a stale width; this also discards any size given to a constructor.
-            m_elementSize = null;
+            // Restored even when encoding throws, so a later change to the elements is not encoded
+            // with a stale computed width, while a size given to a constructor stays.
+            m_elementSize = temp;
         }
     }
 

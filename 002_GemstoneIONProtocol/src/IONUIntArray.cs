@@ -34,6 +34,8 @@ public class IONUIntArray : IONNativeTypeArrayBase<IONUInt>, IIONIntegerArray
     /// <param name="value">The elements.</param>
     public IONUIntArray(IReadOnlyList<IONUInt> value) : base(value)
     {
+        // A source integer array that declares a size passes it on.
+        m_elementSize = (value as IIONIntegerArray)?.ElementSize;
     }
 
     /// <summary>

@@ -16,6 +16,7 @@
 //   the event log at 0x6000 (IONUserGroups.SafeFirst): positions 1-5
 //   the feature manager register 0x0010: [0x6000, 0x7000, 0] by IONClassType
 //   0x4FFF reads 7 but its first reply goes out with a bad checksum
+//   0x4FFE reads 8, its replies sent in two pieces, the second a moment after the first
 
 using System.Net;
 using System.Net.Sockets;
@@ -60,8 +61,9 @@ namespace IONDevice
         public const ushort FeatureManager = (ushort)IONHandle.FeatureManager;
         public const ushort EventLog = (ushort)IONUserGroups.SafeFirst;
         public const ushort CorruptFirstReply = 0x4FFF;
+        public const ushort SplitReply = 0x4FFE;
 
-        public readonly Dictionary<ushort, float> Numeric = new() { [0x4000] = 120.5f, [0x4001] = 60.01f, [0x4002] = 42f, [CorruptFirstReply] = 7f };
+        public readonly Dictionary<ushort, float> Numeric = new() { [0x4000] = 120.5f, [0x4001] = 60.01f, [0x4002] = 42f, [CorruptFirstReply] = 7f, [SplitReply] = 8f };
         public readonly Dictionary<ushort, bool> Boolean = new() { [0x5000] = true, [0x5001] = false };
         public readonly Dictionary<ushort, string> Names = new() { [0x4000] = "Vln a", [0x4001] = "Freq", [0x4002] = "Test", [0x5000] = "Breaker", [0x5001] = "Alarm" };
         public readonly Dictionary<ushort, string> Labels = new() { [0x4000] = "Voltage A", [0x4001] = "Frequency", [0x4002] = "Test", [0x5000] = "Breaker closed", [0x5001] = "Alarm active" };
@@ -130,6 +132,14 @@ namespace IONDevice
             {
                 table.Corrupted = true;
                 reply[^1] ^= 0xFF;
+            }
+
+            // A reply for this handle reaches the station in two chunks, the second without sync bytes.
+            if (program.Any(statement => statement.Handle == DeviceTable.SplitReply))
+            {
+                Send(reply[..(reply.Length / 2)]);
+                Thread.Sleep(200);
+                reply = reply[(reply.Length / 2)..];
             }
 
             Send(reply);

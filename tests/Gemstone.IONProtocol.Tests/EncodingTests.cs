@@ -89,6 +89,19 @@ public class EncodingTests
         Assert.Equal([0x6D, 0x39, 0x00, 0x00, 0x01, 0xFF, 0xFF, 0x38, 0x01, 0x11, 0x70], Stream(integers));
         Assert.Equal([1, -200, 70000], (int[])(IONIntArray)Parse(Stream(integers))!);
 
+        // A width given to an array stays with its copy, and with a numeric array over it when its
+        // elements change after an encode.
+        IONIntArray sized = new(2, 4);
+        sized[0] = new IONInt(1);
+        sized[1] = new IONInt(-2);
+        IONNumericArray numeric = new(sized);
+        byte[] copied = Stream(new IONIntArray(sized));
+        Assert.Equal(Stream(sized), copied);
+        Assert.Equal(copied, Stream(numeric));
+        numeric[0] = 1;
+        numeric[1] = -2;
+        Assert.Equal(copied, Stream(numeric));
+
         // Booleans in an array take a byte each, unlike a lone boolean.
         IONBoolArray booleans = new([true, false, true]);
         Assert.Equal([0x68, 0x33, 0x01, 0x00, 0x01], Stream(booleans));
@@ -134,6 +147,7 @@ public class EncodingTests
         IONList list = Assert.IsType<IONList>(Parse(buffer));
 
         Assert.True(list.UseImplicitEncoding);
+        Assert.Equal(IONType.Structure, ((IIONValue)list).Type);
         Assert.Equal([1f, 2f, 3f], list.Select(value => (float)(IONFloat)value));
         Assert.Equal(buffer, Stream(list));
     }

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Gemstone.IONProtocol.IONClasses;
 using Gemstone.IONProtocol.IONStructureTypes;
 
@@ -43,6 +45,9 @@ public class MasterStationTests(IONDeviceProcess device) : IClassFixture<IONDevi
         Assert.Equal(120.5f, (await station.ReadNumericRegisterAsync(0x4000))!.Value.Value);
         Assert.True((await station.ReadBooleanRegisterAsync(0x5000))!.Value.Value);
         Assert.False((await station.ReadBooleanRegisterAsync(0x5001))!.Value.Value);
+
+        // A reply that reaches the station in two chunks, the second without sync bytes, is joined.
+        Assert.Equal(8f, (await station.ReadNumericRegisterAsync(0x4FFE))!.Value.Value);
     }
 
     [Fact]
@@ -147,11 +152,35 @@ public class MasterStationTests(IONDeviceProcess device) : IClassFixture<IONDevi
     public async Task DisconnectEndsTheConnection()
     {
         IONMasterStation station = await device.ConnectAsync();
+        Task<IONFloat?>[] reads = [station.ReadNumericRegisterAsync(0x4000), station.ReadNumericRegisterAsync(0x4001), station.ReadNumericRegisterAsync(0x4002)];
 
         station.Disconnect();
 
         Assert.False(station.IsConnected);
         await Assert.ThrowsAsync<OperationCanceledException>(() => station.ReadNumericRegisterAsync(0x4000));
+
+        // The requests still queued behind the one in flight end as well.
+        foreach (Task<IONFloat?> read in reads[1..])
+            await Assert.ThrowsAsync<OperationCanceledException>(() => read.WaitAsync(TimeSpan.FromSeconds(10)));
+
         station.Dispose();
+
+        // A station still trying to reach an absent device stops trying.
+        TcpListener listener = new(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+
+        using IONMasterStation absent = new() { ConnectionString = $"server=127.0.0.1:{port}" };
+        int attempts = 0;
+        absent.StatusMessage += (_, e) => { if (e.Argument.StartsWith("Attempting connection")) Interlocked.Increment(ref attempts); };
+        absent.Connect();
+        await Task.Delay(700);
+
+        absent.Disconnect();
+        int attemptsAtDisconnect = Volatile.Read(ref attempts);
+        await Task.Delay(2000);
+
+        Assert.InRange(Volatile.Read(ref attempts), 1, attemptsAtDisconnect + 1);
     }
 }

@@ -66,7 +66,7 @@ public class IONList :
     /// <summary>
     /// Gets the <see cref="IONType"/>.
     /// </summary>
-    protected override IONType GetIONType() => IONType.Bool;
+    protected override IONType GetIONType() => IONType.Structure;
 
     #endregion
 
