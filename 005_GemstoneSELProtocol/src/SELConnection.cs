@@ -266,7 +266,8 @@ public sealed class SELConnection : IDisposable
 
     private static SELProtocolHint DetectHint(string text)
     {
-        // A fresh detector per reply: it stops matching at the first character that doesn't fit.
+        // A fresh detector per reply, so a partial match at the end of one reply doesn't carry into
+        // the next.
         SELHintDetector detector = new();
 
         foreach (char c in text)

@@ -72,9 +72,9 @@ public class SELHintDetector
     /// </summary>
     public SELProtocolHint CheckForHint(char c)
     {
-        // A character with no matching child sets the position to null, and the null-conditional
-        // keeps it null on later calls.
-        CurrentNode = CurrentNode?.GetChild(c);
+        // A character with no matching child starts again from the root, where it may begin a
+        // marker, so text before a marker, or a marker already found, doesn't stop later ones.
+        CurrentNode = CurrentNode?.GetChild(c) ?? Trie.GetChild(c) ?? Trie;
         // The hint is returned on the character that completes the marker.
         return CurrentNode?.Marker ?? SELProtocolHint.None;
     }

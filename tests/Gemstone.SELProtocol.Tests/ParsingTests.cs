@@ -63,12 +63,13 @@ public class ParsingTests
     [InlineData("\r\n\r\nPassword: ? ", SELProtocolHint.PasswordPrompt)]
     [InlineData("\nInvalid Password\r\n=>", SELProtocolHint.InvalidPassword)]
     [InlineData("#000 Ready to send file", SELProtocolHint.FileTransfer)]
-    [InlineData("Note: Password: ?", SELProtocolHint.None)]
-    public void DetectsHintsFromTheStartOfAReply(string reply, SELProtocolHint expected)
+    [InlineData("Invalid Password\r\nNote: Password: ?", SELProtocolHint.PasswordPrompt)]
+    public void DetectsHintsAnywhereInAReply(string reply, SELProtocolHint expected)
     {
         SELHintDetector detector = new();
 
-        Assert.Equal(expected, reply.Select(detector.CheckForHint).FirstOrDefault(hint => hint != SELProtocolHint.None));
+        // The last hint of the reply: a marker is found after other text and after another marker.
+        Assert.Equal(expected, reply.Select(detector.CheckForHint).LastOrDefault(hint => hint != SELProtocolHint.None));
     }
 
     [Fact]
