@@ -22,8 +22,7 @@ public static class AdapterInitializer
             return;
         }
 
-        // The sequence is enumerated twice, once to send commands and once by Count() for the
-        // summary.
+        // The sequence is enumerated once, to send commands; the summary counts the commands sent.
         IEnumerable<string> acronyms = processParams.ProcessedAcronyms;
 
         const int flushInterval = 20;
@@ -89,7 +88,7 @@ public static class AdapterInitializer
                 Thread.Sleep(initialConnectionDelayMilliseconds);
             }
 
-            // Commands are only sent once some output line contained "connected"; otherwise none
+            // Commands are only sent once some output line told of the connection; otherwise none
             // are sent and only a warning is printed.
             if (connected)
             {
@@ -134,9 +133,9 @@ public static class AdapterInitializer
                 }
                 
                 Console.WriteLine();
-                // Reports the number of acronyms, even when the loop stopped early after a failed
-                // write.
-                Console.WriteLine($"Initialized {acronyms.Count():N0} adapters.");
+                // Reports the number of commands sent, fewer than the acronyms when the loop stopped
+                // early after a failed write.
+                Console.WriteLine($"Initialized {commandCount:N0} adapters.");
             }
             else
             {
@@ -212,8 +211,9 @@ public static class AdapterInitializer
                         }
                     }
 
-                    // Look for connection confirmation
-                    if (trimmed.Contains("connected"))
+                    // Look for connection confirmation, which a disconnected or not connected
+                    // notice isn't
+                    if (trimmed.Contains("connected") && !trimmed.Contains("disconnected") && !trimmed.Contains("not connected"))
                     {
                         connected = true;
                     }

@@ -266,7 +266,7 @@ public static class DeviceCSVProcessor
 
         string connection = deviceInfo.Connection;
         string[] connParts = connection.Split(':');
-        string hostIP = connParts.Length > 0 ? connParts[0] : "127.0.0.1";
+        string hostIP = connParts[0].Length > 0 ? connParts[0] : "127.0.0.1";
         string port = connParts.Length > 1 ? connParts[1] : processParams.Settings.DefaultDNP3Port.ToString();
 
         /*************************************************************************/
@@ -424,9 +424,10 @@ public static class DeviceCSVProcessor
             {
                 // Parse Scale as double, default to 1.0
                 double scale = 1.0;
-                // If Scale is present but unparseable, TryParse leaves scale at 0, not 1.0.
-                if (columns.TryGetValue("Scale", out string? scaleStr) && !string.IsNullOrWhiteSpace(scaleStr))
-                    double.TryParse(scaleStr, out scale);
+                // If Scale is present but unparseable, TryParse leaves scale at 0, so the default is
+                // set again.
+                if (columns.TryGetValue("Scale", out string? scaleStr) && !string.IsNullOrWhiteSpace(scaleStr) && !double.TryParse(scaleStr, out scale))
+                    scale = 1.0;
 
                 // The MapType default applies only when the column is absent. An empty cell stays
                 // empty and is later rejected as invalid. The flag columns count as true only for

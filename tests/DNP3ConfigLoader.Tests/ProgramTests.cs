@@ -130,6 +130,18 @@ public class ProgramTests(FirstRun run) : IClassFixture<FirstRun>
     }
 
     [Fact]
+    public void AScaleThatIsNoNumberKeepsTheDefaultOfOne()
+    {
+        using HostRun host = new();
+        string export = Path.Combine(host.Directory, "DNP_openPDC_config_from_CIM.csv");
+        File.WriteAllText(export, File.ReadAllText(export).Replace("RTU1.MVAR,,", "RTU1.MVAR,n/a,"));
+
+        host.Run();
+
+        Assert.Equal(1, host.Query("SELECT Multiplier FROM Measurement WHERE SignalReference = 'RTU1-DNP3-AV3'", reader => reader.GetDouble(0)).Single());
+    }
+
+    [Fact]
     public void MissingHistorianStopsTheRun()
     {
         using HostRun host = new();
