@@ -152,7 +152,8 @@ public class MasterStationTests(IONDeviceProcess device) : IClassFixture<IONDevi
     public async Task DisconnectEndsTheConnection()
     {
         IONMasterStation station = await device.ConnectAsync();
-        Task<IONFloat?>[] reads = [station.ReadNumericRegisterAsync(0x4000), station.ReadNumericRegisterAsync(0x4001), station.ReadNumericRegisterAsync(0x4002)];
+        // The first read is answered in two pieces 200 ms apart, so the others are still queued at Disconnect.
+        Task<IONFloat?>[] reads = [station.ReadNumericRegisterAsync(0x4FFE), station.ReadNumericRegisterAsync(0x4001), station.ReadNumericRegisterAsync(0x4002)];
 
         station.Disconnect();
 
