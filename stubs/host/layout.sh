@@ -20,5 +20,5 @@ cp "$here/console.sh" "${install}openPDCConsole.exe"
 chmod +x "${install}openPDCConsole.exe"
 rm -f console-commands.log
 [ -e host.db ] || sqlite3 host.db < "$here/schema.sql"
-rm -rf template && cp -r "$repo/001_DNP3ConfigLoader/template" template
+rm -rf template && cp -r "$repo/DNP3ConfigLoader/template" template
 [ -e DNP_openPDC_config_from_CIM.csv ] || cp "$here/cim-export.csv" DNP_openPDC_config_from_CIM.csv

@@ -6,6 +6,6 @@ here=$(cd "$(dirname "$0")" && pwd)
 repo=$(cd "$here/../.." && pwd)
 dir=$(realpath -m "${1:-$repo/run}")
 "$here/layout.sh" "$dir"
-dotnet build "$repo/001_DNP3ConfigLoader" -v q -nologo -o "$dir/.bin" -clp:ErrorsOnly
+dotnet build "$repo/DNP3ConfigLoader" -v q -nologo -o "$dir/.bin" -clp:ErrorsOnly
 cd "$dir"
 exec dotnet .bin/DNP3ConfigLoader.dll
