@@ -9,7 +9,7 @@ namespace DNP3ConfigLoader;
 public static class AdapterInitializer
 {
     /// <summary>
-    /// Initializes adapters in openPDC for each device defined in the processed Acroynms list.
+    /// Initializes adapters in openPDC for each device defined in the processed acronyms list.
     /// </summary>
     /// <param name="processParams"> The current process parameters. </param>
     public static void InitializeAdapters(ProcessParameters processParams)
@@ -21,9 +21,6 @@ public static class AdapterInitializer
             Console.WriteLine("     WARNING: openPDCConsole.exe not found. Skipping adapter initialization.");
             return;
         }
-
-        // The sequence is enumerated once, to send commands; the summary counts the commands sent.
-        IEnumerable<string> acronyms = processParams.ProcessedAcronyms;
 
         const int flushInterval = 20;
         const int sleepTimeBetweenFlushesMilliseconds = 1000;
@@ -94,7 +91,7 @@ public static class AdapterInitializer
             {
                 int commandCount = 0;
 
-                foreach (string acronym in acronyms)
+                foreach (string acronym in processParams.ProcessedAcronyms)
                 {
                     Console.WriteLine();
                     Console.WriteLine($"    Initializing adapter for device: {acronym}...");

@@ -17,8 +17,7 @@ public static class DeviceCSVProcessor
     private const string FlagsSource = "DNP3 Flags Source";
     /// <summary>
     /// The DNP3!STATE-FLAGS-TRANSFERER filters select measurements with Description LIKE on these
-    /// two texts. Changing either one here without changing those filters stops the measurements
-    /// from being picked up.
+    /// two texts.
     /// </summary>
     private const string FlagsDestination = "DNP3 Flags Destination";
 
@@ -106,10 +105,10 @@ public static class DeviceCSVProcessor
                     // per row so far by the rows still expected, which is the average rows per
                     // processed device times the devices left. E.g. 120 s over 2,000 rows from 4
                     // of 10 devices gives 0.06 s x 500 x 6 = 180 s, shown as "3m 0s".
-                    double totalTimePerDevice = totalProcessTime / totalMapRows;
-                    double totalRowsPerDevice = (double)totalMapRows / processedDevices;
-                    double estimatedNumDevices = (deviceCount - processedDevices) * totalRowsPerDevice;
-                    double estimatedProcessTime = totalTimePerDevice * estimatedNumDevices;
+                    double timePerRow = totalProcessTime / totalMapRows;
+                    double rowsPerDevice = (double)totalMapRows / processedDevices;
+                    double estimatedRowsLeft = (deviceCount - processedDevices) * rowsPerDevice;
+                    double estimatedProcessTime = timePerRow * estimatedRowsLeft;
 
                     if (estimatedProcessTime >= 3600)
                     {
@@ -230,7 +229,7 @@ public static class DeviceCSVProcessor
         }
 
         // Generate DNP3 device acronym
-        string device = string.Format("{0}-DNP3", Settings.GetCleanIdentifier(name));
+        string device = string.Format(ProcessParameters.DeviceAcronymTemplate, Settings.GetCleanIdentifier(name));
 
         Console.WriteLine();
         Console.WriteLine($">> Processing device: {name}");
@@ -307,7 +306,7 @@ public static class DeviceCSVProcessor
             ["analogIndex"] = 0
         };
 
-        int redraw = 0;
+        int processedRows = 0;
         DateTime lastStatusUpdateTime = DateTime.Now;
 
         foreach (TagMapRow tagMapRow in tagMapRows)
@@ -318,18 +317,18 @@ public static class DeviceCSVProcessor
             // Adapter names created for the row join the device acronyms in ProcessedAcronyms.
             processParams.ProcessedAcronyms.UnionWith(lookupKeys);
 
-            redraw++;
+            processedRows++;
 
             // Progress prints at most once every 2 seconds. Inside the loop totalRows is at least
             // 1, so the division is safe.
             if ((DateTime.Now - lastStatusUpdateTime).TotalSeconds >= 2)
             {
-                Console.WriteLine($"         >> Processed {redraw:N0} tag map rows so far, {(double)redraw / totalRows * 100.0D:F2}% complete...");
+                Console.WriteLine($"         >> Processed {processedRows:N0} tag map rows so far, {(double)processedRows / totalRows * 100.0D:F2}% complete...");
                 lastStatusUpdateTime = DateTime.Now;
             }
         }
 
-        Console.WriteLine($"      Done! Processed {redraw:N0} tag map rows for \"{Path.GetFileName(tagMapPath)}\"");
+        Console.WriteLine($"      Done! Processed {processedRows:N0} tag map rows for \"{Path.GetFileName(tagMapPath)}\"");
 
         /*************************************************************************/
         /* Remove unreferenced measurements based on the final index count       */
@@ -375,7 +374,7 @@ public static class DeviceCSVProcessor
         File.WriteAllText(mapFilePath, finalContent);
         
         // This counts every row read, including rows skipped inside ProcessTagMapCSVRow.
-        return (device, redraw);
+        return (device, processedRows);
     }
 
     /// <summary>
@@ -597,7 +596,7 @@ public static class DeviceCSVProcessor
         if (invertSBit)
         {
             // Create custom filter adapter record for s-bit inverter
-            const string normalOutputs = "value[]=FILTER ActiveMeasurements WHERE Description LIKE '%S-bit inverted%'";
+            const string normalOutputs = "value[]=FILTER ActiveMeasurements WHERE Description LIKE '%" + SBitInverted + "%'";
             // XOR 1 flips bit 0 of the state, e.g. 2 becomes 3. One adapter with this fixed name
             // serves every device.
             const string customFilterConnectionString =
@@ -613,7 +612,7 @@ public static class DeviceCSVProcessor
         if (invertXBit)
         {
             // Create custom filter adapter record for x-bit inverter
-            const string normalOutputs = "value[]=FILTER ActiveMeasurements WHERE Description LIKE '%X-bit inverted%'";
+            const string normalOutputs = "value[]=FILTER ActiveMeasurements WHERE Description LIKE '%" + XBitInverted + "%'";
             // XOR 2 flips bit 1 of the state, e.g. 1 becomes 3.
             const string customFilterConnectionString =
                 "VariableList={" + normalOutputs + "}; " +
@@ -636,8 +635,8 @@ public static class DeviceCSVProcessor
             }
 
             // Create custom filter adapter record for the state flags transferer
-            const string normalOutputs = "SourceMeasurements=FILTER ActiveMeasurements WHERE Description LIKE '%DNP3 Flags Source%' ORDER BY AlternateTag; " +
-                                        "DestinationMeasurements=FILTER ActiveMeasurements WHERE Description LIKE '%DNP3 Flags Destination%' ORDER BY AlternateTag; " +
+            const string normalOutputs = "SourceMeasurements=FILTER ActiveMeasurements WHERE Description LIKE '%" + FlagsSource + "%' ORDER BY AlternateTag; " +
+                                        "DestinationMeasurements=FILTER ActiveMeasurements WHERE Description LIKE '%" + FlagsDestination + "%' ORDER BY AlternateTag; " +
                                         "Flags=0xFFFFFFFF";
             const string adapterName = "DNP3!STATE-FLAGS-TRANSFERER";
             CustomFilterAdapterOperations.GetCustomFilterAdapterRecord(processParams.Connection, processParams.NodeID, adapterName, "DataQualityMonitoring.dll", "DataQualityMonitoring.StateFlagsTransferAdapter", normalOutputs, 0, true);
@@ -732,7 +731,7 @@ public static class DeviceCSVProcessor
         }
 
         // Scale is fixed at 1.0, so Scale and Negate never apply to the flags.
-        Measurement? _ = MeasurementOperations.GetMeasurementRecord(processParams.Connection, deviceRecord.ID, deviceRecord.HistorianID, processParams.SignalTypeIDs[signalReference], flagPointTag, flagAlternateTag, signalAcronym, 1.0D, description);
+        MeasurementOperations.GetMeasurementRecord(processParams.Connection, deviceRecord.ID, deviceRecord.HistorianID, processParams.SignalTypeIDs[signalReference], flagPointTag, flagAlternateTag, signalAcronym, 1.0D, description);
 
         return lookupKeys;
     }
@@ -790,5 +789,5 @@ public class Runtime
     public int ID { get; set; }
     public int SourceID { get; set; }
     [StringLength(200)]
-    public string SourceTable { get; set; } = String.Empty;
+    public string SourceTable { get; set; } = string.Empty;
 }

@@ -125,11 +125,11 @@ internal class Program
 
         // Looks for the node named 'Default' first, then falls back to the first node row
         // returned.
-        Guid? defaultNodeID = connection.ExecuteScalar<Guid?>($"SELECT ID FROM Node WHERE Name = 'Default'");
+        Guid? defaultNodeID = connection.ExecuteScalar<Guid?>("SELECT ID FROM Node WHERE Name = 'Default'");
 
         // If there's no node configured with the name "Default", just load the first available node
         if (!defaultNodeID.HasValue)
-            defaultNodeID = connection.ExecuteScalar<Guid?>($"SELECT TOP 1 ID FROM Node");
+            defaultNodeID = connection.ExecuteScalar<Guid?>("SELECT TOP 1 ID FROM Node");
 
         if (!defaultNodeID.HasValue)
             throw new Exception("Failed to load default node ID");
@@ -140,10 +140,10 @@ internal class Program
         if (historianID == 0)
             throw new Exception($"Failed to load historian record for target source: \"{settings.TargetSource}\"");
 
-        int protocolID = connection.ExecuteScalar<int>($"SELECT ID FROM Protocol WHERE Acronym = 'DNP3'");
+        int protocolID = connection.ExecuteScalar<int>("SELECT ID FROM Protocol WHERE Acronym = 'DNP3'");
 
         if (protocolID == 0)
-            throw new Exception($"Failed to load DNP3 protocol ID");
+            throw new Exception("Failed to load DNP3 protocol ID");
 
         // Missing signal types are not checked and stay 0 in the map.
         Dictionary<string, int> signalTypeIDs = new()

@@ -102,7 +102,7 @@ public static class MeasurementOperations
             count++;
 
             // Progress prints at most once every two seconds, however many records are checked.
-            if (!((DateTime.Now - lastMessage).TotalSeconds >= 2.0D))
+            if ((DateTime.Now - lastMessage).TotalSeconds < 2.0D)
                 continue;
 
             Console.WriteLine($"        >> Checked {count:N0} {signalType} measurements so far...");
