@@ -325,7 +325,7 @@ public class IONDataStream : IIONBinaryImage
     {
         // Descriptor values 0 to 0xC are a direct byte count. 0xD and 0xE add a 1- or 4-byte
         // big-endian length, and any other value is rejected.
-        if (ClassDescriptorFlags <= 0xC)
+        if (ClassDescriptorFlags <= (byte)IONDataStreamClassDescriptor.DirectLengthMaxValue)
         {
             // Length is contained in first half of descriptor byte
             Length = ClassDescriptorFlags;
@@ -360,7 +360,7 @@ public class IONDataStream : IIONBinaryImage
     private void SetFixedSizeLength(int length)
     {
         // Determine array length and size descriptors
-        if (length <= 0xC)
+        if (length <= (byte)IONDataStreamClassDescriptor.DirectLengthMaxValue)
         {
             // Length fits in half of descriptor byte
             ClassDescriptorFlags = (byte)length;
@@ -662,27 +662,22 @@ public class IONDataStream : IIONBinaryImage
             switch (Class)
             {
                 case IONDataStreamClass.Char:
-                    int estimatedLength = GetFixedSizeLength(buffer, ref index);
-                    KeyData = IONChar.OfLength(estimatedLength);
+                    KeyData = IONChar.OfLength(GetFixedSizeLength(buffer, ref index));
                     break;
                 case IONDataStreamClass.Float:
-                    estimatedLength = GetFixedSizeLength(buffer, ref index);
-                    KeyData = IONFloat.OfLength(estimatedLength);
+                    KeyData = IONFloat.OfLength(GetFixedSizeLength(buffer, ref index));
                     break;
                 case IONDataStreamClass.Int:
-                    estimatedLength = GetFixedSizeLength(buffer, ref index);
-                    KeyData = IONInt.OfLength(estimatedLength);
+                    KeyData = IONInt.OfLength(GetFixedSizeLength(buffer, ref index));
                     break;
                 case IONDataStreamClass.Time:
-                    estimatedLength = GetFixedSizeLength(buffer, ref index);
-                    KeyData = IONTime.OfLength(estimatedLength);
+                    KeyData = IONTime.OfLength(GetFixedSizeLength(buffer, ref index));
                     break;
                 case IONDataStreamClass.UInt:
-                    estimatedLength = GetFixedSizeLength(buffer, ref index);
-                    KeyData = IONUInt.OfLength(estimatedLength);
+                    KeyData = IONUInt.OfLength(GetFixedSizeLength(buffer, ref index));
                     break;
                 case IONDataStreamClass.Structure:
-                    IIONValue newValue = ClassDescriptor switch
+                    KeyData = ClassDescriptor switch
                     {
                         IONDataStreamClassDescriptor.LogRecord => new IONLogRecord(),
                         IONDataStreamClassDescriptor.Alarm => new IONAlarm(),
@@ -697,20 +692,16 @@ public class IONDataStream : IIONBinaryImage
                         IONDataStreamClassDescriptor.StringArray => new IONStringArray(0),
                         _ => throw new InvalidOperationException($"Unrecognized class descriptor for structure: {ClassDescriptor}")
                     };
-
-                    KeyData = newValue;
                     break;
                 case IONDataStreamClass.StructureArray:
                     // Structure array classes are a list of structures terminated with 0xF9 as final byte
-                    IIONValue newArrayValue = ClassDescriptor switch
+                    KeyData = ClassDescriptor switch
                     {
                         IONDataStreamClassDescriptor.LogRecord => new IONLogArray(0),
                         IONDataStreamClassDescriptor.Alarm => new IONAlarmArray(0),
                         IONDataStreamClassDescriptor.UIntLengthValue => new IONMultiArray(0),
                         _ => throw new InvalidOperationException($"Unrecognized class descriptor for structure array: {ClassDescriptor}")
                     };
-
-                    KeyData = newArrayValue;
                     break;
                 case IONDataStreamClass.VariableSize:
                     switch (ClassDescriptor)

@@ -23,7 +23,7 @@ public class IONFloatArray : IONNativeTypeArrayBase<IONFloat>
     /// Creates a new <see cref="IONFloatArray"/>.
     /// </summary>
     /// <param name="value">The value of the new array.</param>
-    public IONFloatArray(IReadOnlyList<float> value) : base(IONFloatArray.Cast(value, IONFloat.Convert)) { }
+    public IONFloatArray(IReadOnlyList<float> value) : base(Cast(value, IONFloat.Convert)) { }
 
     /// <summary>
     /// Creates a new <see cref="IONFloatArray"/> by converting from an <see cref="IONFloat"/>.

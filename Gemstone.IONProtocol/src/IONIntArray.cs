@@ -73,7 +73,7 @@ public class IONIntArray : IONNativeTypeArrayBase<IONInt>, IIONIntegerArray
         // The size is fixed once for the whole body so every element uses the same width, even if
         // elements change length while being written. The previous setting is restored afterwards,
         // so an array without an explicit size goes back to computing it on demand.
-        int? temp = m_elementSize;
+        int? previousElementSize = m_elementSize;
         m_elementSize = ElementSize;
 
         try
@@ -84,7 +84,7 @@ public class IONIntArray : IONNativeTypeArrayBase<IONInt>, IIONIntegerArray
         {
             // The restore runs even if writing throws, so a failed write never leaves a computed
             // size pinned on the array.
-            m_elementSize = temp;
+            m_elementSize = previousElementSize;
         }
     }
 
@@ -96,7 +96,7 @@ public class IONIntArray : IONNativeTypeArrayBase<IONInt>, IIONIntegerArray
     /// <param name="length">The number of bytes available in <paramref name="buffer"/> to parse.</param>
     protected override int ParseBodyImage(byte[] buffer, int startIndex, int length)
     {
-        int? temp = m_elementSize;
+        int? previousElementSize = m_elementSize;
         // When no size was given, the size computed from the current elements decides the width
         // read for each element, so the element count and lengths must already be set before
         // parsing.
@@ -108,7 +108,7 @@ public class IONIntArray : IONNativeTypeArrayBase<IONInt>, IIONIntegerArray
         }
         finally
         {
-            m_elementSize = temp;
+            m_elementSize = previousElementSize;
         }
     }
 

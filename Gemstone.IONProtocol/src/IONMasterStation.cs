@@ -190,7 +190,7 @@ public class IONMasterStation : IDisposable
     /// <summary>
     /// Gets or sets master station address - used to set "Message Source" in ION communications.
     /// </summary>
-    public uint MessageSource { get; set; } = 32000;
+    public uint MessageSource { get; set; } = DefaultMasterStationAddress;
 
     /// <summary>
     /// Gets or sets device address - used to set "Message Destination" in ION communications.

@@ -163,7 +163,7 @@ public class IONNumericArray : IONNativeTypeArrayBase<IONNumeric>, IIONIntegerAr
     /// <param name="value">The <see cref="IONNumericArray"/> to convert to <see cref="IONBoolArray"/>.</param>
     /// <returns>The converted <see cref="IONBoolArray"/> value.</returns>
     public static implicit operator IONBoolArray(IONNumericArray value) =>
-        (IONBoolArray)Cast<IONNumericArray, IONBool>(value, IONNumeric.ConvertIONBool);
+        Cast<IONNumericArray, IONBool>(value, IONNumeric.ConvertIONBool);
 
     /// <summary>
     /// Performs an implicit conversion from a <see langword="bool"/> array to <see cref="IONNumericArray"/>.
@@ -211,7 +211,7 @@ public class IONNumericArray : IONNativeTypeArrayBase<IONNumeric>, IIONIntegerAr
     /// <param name="value">The <see cref="IONNumericArray"/> to convert to <see cref="IONFloatArray"/>.</param>
     /// <returns>The converted <see cref="IONFloatArray"/> value.</returns>
     public static implicit operator IONFloatArray(IONNumericArray value) =>
-        (IONFloatArray)Cast<IONNumericArray, IONFloat>(value, IONNumeric.ConvertIONFloat);
+        Cast<IONNumericArray, IONFloat>(value, IONNumeric.ConvertIONFloat);
 
     /// <summary>
     /// Performs an implicit conversion from a <see langword="float"/> array to <see cref="IONNumericArray"/>.
@@ -259,7 +259,7 @@ public class IONNumericArray : IONNativeTypeArrayBase<IONNumeric>, IIONIntegerAr
     /// <param name="value">The <see cref="IONNumericArray"/> to convert to <see cref="IONIntArray"/>.</param>
     /// <returns>The converted <see cref="IONIntArray"/> value.</returns>
     public static implicit operator IONIntArray(IONNumericArray value) =>
-        (IONIntArray)Cast<IONNumericArray, IONInt>(value, IONNumeric.ConvertIONInt);
+        Cast<IONNumericArray, IONInt>(value, IONNumeric.ConvertIONInt);
 
     /// <summary>
     /// Performs an implicit conversion from an <see langword="int"/> array to <see cref="IONNumericArray"/>.
@@ -307,7 +307,7 @@ public class IONNumericArray : IONNativeTypeArrayBase<IONNumeric>, IIONIntegerAr
     /// <param name="value">The <see cref="IONNumericArray"/> to convert to <see cref="IONUIntArray"/>.</param>
     /// <returns>The converted <see cref="IONUIntArray"/> value.</returns>
     public static implicit operator IONUIntArray(IONNumericArray value) =>
-        (IONUIntArray)Cast<IONNumericArray, IONUInt>(value, IONNumeric.ConvertIONUInt);
+        Cast<IONNumericArray, IONUInt>(value, IONNumeric.ConvertIONUInt);
 
     /// <summary>
     /// Performs an implicit conversion from an <see langword="uint"/> array to <see cref="IONNumericArray"/>.
@@ -356,7 +356,7 @@ public class IONNumericArray : IONNativeTypeArrayBase<IONNumeric>, IIONIntegerAr
     public override int ElementSize => BaseType switch
     {
         IONType.BoolArray => 1,
-        IONType.FloatArray => 4,
+        IONType.FloatArray => IONFloat.Size,
         IONType.IntArray => m_elementSize ?? ComputeElementSize(),
         IONType.UIntArray => m_elementSize ?? ComputeElementSize(),
         _ => throw InvalidBaseTypeException(BaseType)
@@ -373,7 +373,7 @@ public class IONNumericArray : IONNativeTypeArrayBase<IONNumeric>, IIONIntegerAr
     protected override int GenerateBodyImage(byte[] buffer, int startIndex)
     {
         // Precompute ElementSize for integer arrays since we need it for encoding
-        int? temp = m_elementSize;
+        int? previousElementSize = m_elementSize;
         m_elementSize = ElementSize;
 
         // The element size is cached only for the duration of this encode, so each element is
@@ -388,7 +388,7 @@ public class IONNumericArray : IONNativeTypeArrayBase<IONNumeric>, IIONIntegerAr
         {
             // Restored even when encoding throws, so a later change to the elements is not encoded
             // with a stale computed width, while a size given to a constructor stays.
-            m_elementSize = temp;
+            m_elementSize = previousElementSize;
         }
     }
 

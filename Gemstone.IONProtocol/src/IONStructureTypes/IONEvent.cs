@@ -63,7 +63,7 @@ public class IONEvent : IONStructureTypeBase
     {
         // Reads and writes go through EventStateValue, so EventState gets the same range check.
         get => (IONEventState)(uint)EventStateValue;
-        set => EventStateValue = (IONUInt)(uint)value;
+        set => EventStateValue = (uint)value;
     }
 
     /// <summary>

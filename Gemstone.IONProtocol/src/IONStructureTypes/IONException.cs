@@ -44,7 +44,7 @@ public class IONException : IONStructureTypeBase
     {
         // Routed through ExceptionCodeValue so enum assignments get the same range check.
         get => (IONExceptionCode)(uint)ExceptionCodeValue;
-        set => ExceptionCodeValue = (IONUInt)(uint)value;
+        set => ExceptionCodeValue = (uint)value;
     }
 
     /// <summary>

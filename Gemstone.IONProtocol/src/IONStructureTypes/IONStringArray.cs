@@ -49,7 +49,7 @@ public class IONStringArray : IONStructureTypeArrayBase<IONString>
     /// <summary>
     /// Gets the end of stream marker.
     /// </summary>
-    protected override byte EndOfStreamMarker => 0xF3;
+    protected override byte EndOfStreamMarker => IONDataStream.EndOfStructureMarker;
 
     /// <summary>
     /// Gets the header length.
@@ -72,7 +72,7 @@ public class IONStringArray : IONStructureTypeArrayBase<IONString>
 
         buffer.ValidateParameters(startIndex, headerLength);
 
-        buffer[index++] = 0x05;
+        buffer[index++] = IONDataStream.StartOfListMarker;
 
         return headerLength;
     }
@@ -95,8 +95,8 @@ public class IONStringArray : IONStructureTypeArrayBase<IONString>
         byte value = buffer[index++];
 
         // Any start byte other than 0x05 is rejected before the elements are parsed.
-        if (value != 0x05)
-            throw new InvalidOperationException($"Encountered unexpected start of list marker 0x{value:X} for {GetType().Name}, expected value is 0x{0x05:X}.");
+        if (value != IONDataStream.StartOfListMarker)
+            throw new InvalidOperationException($"Encountered unexpected start of list marker 0x{value:X} for {GetType().Name}, expected value is 0x{IONDataStream.StartOfListMarker:X}.");
 
         return index - startIndex;
     }

@@ -55,7 +55,7 @@ public abstract class IONStructureTypeArrayBase<T> : IONArrayBase<T>,
     /// <summary>
     /// Gets the byte that specifies the end of this structure array.
     /// </summary>
-    protected virtual byte EndOfStreamMarker => 0xF9;
+    protected virtual byte EndOfStreamMarker => EndOfStructureArray;
 
     #endregion
 

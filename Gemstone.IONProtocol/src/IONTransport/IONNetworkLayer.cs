@@ -135,7 +135,7 @@ public class IONNetworkLayer :
             MessageDescriptorType = (IONMessageDescriptorType)GetEnumValue(IONMessageDescriptorFlags.Type);
             // Bits 1-2 are kept in place rather than shifted down, matching how the getter ORs the
             // size back in.
-            MessageDescriptorPasswordSize = (IONMessageDescriptorPasswordSize)(byte)((byte)value & 0x06);
+            MessageDescriptorPasswordSize = (IONMessageDescriptorPasswordSize)((byte)value & (byte)IONMessageDescriptorFlags.PasswordSize);
 
             // For a request the response and status properties are left untouched, so values from
             // an earlier parse survive.
@@ -198,10 +198,8 @@ public class IONNetworkLayer :
         set
         {
             // ION assumes a 31 bit message address as highest most significant bit signals endian order.
-            ushort msbMaskedValue = (ushort)(value & MessageAddressMask);
-
             // Anything above 0xFFFF, including bit 31 from a received message, is dropped here.
-            m_messageSource = msbMaskedValue;
+            m_messageSource = (ushort)(value & MessageAddressMask);
         }
     }
 
@@ -440,12 +438,12 @@ public class IONNetworkLayer :
 
         // Only data stream (0x00) and time sync (0x11) messages can be parsed; assigning through
         // the property also links the new layer back to this instance.
-        ApplicationLayer = messageTypeValue switch
+        ApplicationLayer = (IONMessageType)messageTypeValue switch
         {
-            0x00 => new IONDataStreamMessage(),
-            0x11 => new IONTimeSyncMessage(),
+            IONMessageType.DataStream => new IONDataStreamMessage(),
+            IONMessageType.TimeSyncMessage => new IONTimeSyncMessage(),
             _ => throw new InvalidOperationException($"Encountered unexpected message type value 0x{messageTypeValue:X} from {nameof(IONNetworkLayer)}, expected value is " +
-                                                     $"0x{(byte)0x00:X} or 0x{(byte)0x11:X}.")
+                                                     $"0x{(byte)IONMessageType.DataStream:X} or 0x{(byte)IONMessageType.TimeSyncMessage:X}.")
         };
 
         // The application layer gets the bytes remaining in the caller's span, not the length
