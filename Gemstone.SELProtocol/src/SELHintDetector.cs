@@ -90,9 +90,9 @@ public class SELHintDetector
         TrieNode root = new();
         root.AddLoop('\r');
         root.AddLoop('\n');
-        root.Add("#000 Ready to send file", SELProtocolHint.FileTransfer);
-        root.Add("Password: ?", SELProtocolHint.PasswordPrompt);
-        root.Add("Invalid Password", SELProtocolHint.InvalidPassword);
+        root.Add(SELResponse.StartFileTransfer, SELProtocolHint.FileTransfer);
+        root.Add(SELResponse.PasswordPrompt, SELProtocolHint.PasswordPrompt);
+        root.Add(SELResponse.InvalidPassword, SELProtocolHint.InvalidPassword);
         return root;
     }
 

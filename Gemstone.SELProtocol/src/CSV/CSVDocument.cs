@@ -87,16 +87,16 @@ public class CSVDocument(string csv)
     #region [ Private ]
 
     // Private Types
-    private class Section(CSVDocument.Header header, List<CSVDocument.Record> records)
+    private class Section(Header header, List<Record> records)
     {
-        public CSVDocument.Header Header { get; } = header;
+        public Header Header { get; } = header;
 
-        public IReadOnlyList<CSVDocument.Record> Records { get; } = records.AsReadOnly();
+        public IReadOnlyList<Record> Records { get; } = records.AsReadOnly();
     }
 
     private class Header
     {
-        public Header(IEnumerable<CSVDocument.Token> tokens)
+        public Header(IEnumerable<Token> tokens)
         {
             Labels = tokens
                 .Select(token => token.Text)
@@ -119,7 +119,7 @@ public class CSVDocument(string csv)
 
     private class Record : ICSVRecord
     {
-        public Record(CSVDocument.Header header, IEnumerable<CSVDocument.Token> values)
+        public Record(Header header, IEnumerable<Token> values)
         {
             Header = header;
             Values = values
@@ -128,7 +128,7 @@ public class CSVDocument(string csv)
                 .AsReadOnly();
         }
 
-        private CSVDocument.Header Header { get; }
+        private Header Header { get; }
 
         private IReadOnlyList<string> Values { get; }
 
@@ -175,17 +175,17 @@ public class CSVDocument(string csv)
         if (IsParsed)
             return;
 
-        CSVDocument.Header header = null;
-        List<CSVDocument.Record> records = [];
+        Header header = null;
+        List<Record> records = [];
 
-        foreach (List<CSVDocument.Token> tokens in GetLines())
+        foreach (List<Token> tokens in GetLines())
         {
             // A header consisting of one empty field is replaced by the next line instead of
             // opening a section.
             if (header is null || IsEmptyHeader(header))
             {
                 // Start a new section
-                header = new CSVDocument.Header(tokens);
+                header = new Header(tokens);
                 continue;
             }
 
@@ -194,36 +194,36 @@ public class CSVDocument(string csv)
             if (header.Labels.Count == tokens.Count)
             {
                 // Add to records for current section
-                records.Add(new CSVDocument.Record(header, tokens));
+                records.Add(new Record(header, tokens));
                 continue;
             }
 
             // Add needed empty section because they can appear in the response
             // when there are multiple sections in the CSV data.
-            Sections.Add(new CSVDocument.Section(header, records));
-            header = new CSVDocument.Header(tokens);
+            Sections.Add(new Section(header, records));
+            header = new Header(tokens);
             records = [];
         }
 
         // The last section is added here since no later line closes it; an empty document yields
         // zero sections.
         if (header is not null && !IsEmptyHeader(header))
-            Sections.Add(new CSVDocument.Section(header, records));
+            Sections.Add(new Section(header, records));
 
         IsParsed = true;
     }
 
     // Tokenize into lines of tokens
-    private List<List<CSVDocument.Token>> GetLines()
+    private List<List<Token>> GetLines()
     {
-        List<List<CSVDocument.Token>> lines = [];
-        List<CSVDocument.Token> line = [];
+        List<List<Token>> lines = [];
+        List<Token> line = [];
 
         int tokenStart = 0;
 
         while (true)
         {
-            CSVDocument.Token token = ParseToken(tokenStart);
+            Token token = ParseToken(tokenStart);
             line.Add(token);
 
             int nextTokenStart = token.End + 1;
@@ -259,27 +259,27 @@ public class CSVDocument(string csv)
         return lines;
     }
 
-    private CSVDocument.Token ParseToken(int start)
+    private Token ParseToken(int start)
     {
         // A comma at end of text still yields a token, here an empty one positioned at the end.
         if (start >= csvText.Length)
-            return new CSVDocument.Token(string.Empty, csvText.Length, csvText.Length);
+            return new Token(string.Empty, csvText.Length, csvText.Length);
 
         return csvText[start] == '"'
             ? ParseQuotedToken(start)
             : ParseSimpleToken(start);
     }
 
-    private CSVDocument.Token ParseSimpleToken(int start)
+    private Token ParseSimpleToken(int start)
     {
         int commaOrEOLIndex = csvText.IndexOfAny([',', '\r', '\n'], start);
         int end = commaOrEOLIndex >= 0 ? commaOrEOLIndex : csvText.Length;
         // End is inclusive, so for "AB,C" starting at 0 the token is "AB" with End 1, and the
         // caller looks for the comma at 2.
-        return new CSVDocument.Token(csvText[start..end], start, end - 1);
+        return new Token(csvText[start..end], start, end - 1);
     }
 
-    private CSVDocument.Token ParseQuotedToken(int start)
+    private Token ParseQuotedToken(int start)
     {
         Span<char> terminators = [',', '\r', '\n'];
         int textStart = start + 1;
@@ -319,10 +319,10 @@ public class CSVDocument(string csv)
         int end = Math.Min(coreEnd, csvText.Length - 1);
         // The text excludes both quotes, while End is the closing quote, so the caller finds the
         // delimiter right after it.
-        return new CSVDocument.Token(csvText[textStart..coreEnd], start, end);
+        return new Token(csvText[textStart..coreEnd], start, end);
     }
 
-    private void Validate(List<CSVDocument.Token> line)
+    private void Validate(List<Token> line)
     {
         if (line.Count <= 1)
             throw new InvalidDataException("No checksum found");

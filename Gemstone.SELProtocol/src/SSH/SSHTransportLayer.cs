@@ -123,10 +123,8 @@ public sealed class SSHTransportLayer
             if (ShellStream.DataAvailable)
                 return;
 
-            Task delayPeriod = Task.Delay(timeout);
-
             // The delay task is not cancelled when data arrives first; it just expires unobserved.
-            await Task.WhenAny(taskCompletionSource.Task, delayPeriod);
+            await Task.WhenAny(taskCompletionSource.Task, Task.Delay(timeout));
         }
         finally
         {

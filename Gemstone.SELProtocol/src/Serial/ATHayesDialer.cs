@@ -58,10 +58,8 @@ public class ATHayesDialer(string phoneNumber)
 
     private static void Send(SerialPort serialPort, string command)
     {
-        string commandWithReturn = command.EnsureEnd('\r');
-
         // Hayes commands are lines so NewLine must be '\r'
-        serialPort.Write(commandWithReturn);
+        serialPort.Write(command.EnsureEnd('\r'));
     }
 
     private static ATHayesResultCode ReadResponse(SerialPort serialPort)

@@ -164,9 +164,9 @@ public sealed class TelnetTransportLayer
             {
                 // Process command option byte
                 TelnetOption option = (TelnetOption)b;
-                bool resetCommand = UpdateAcknowledgedModes(CurrentCommand, option);
+                bool modeChanged = UpdateAcknowledgedModes(CurrentCommand, option);
 
-                if (resetCommand)
+                if (modeChanged)
                     SendResponse(CurrentCommand, option);
 
                 // The option byte ends the command whether or not a reply is due, so the bytes
