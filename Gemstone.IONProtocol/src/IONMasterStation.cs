@@ -195,7 +195,7 @@ public class IONMasterStation : IDisposable
     /// <summary>
     /// Gets or sets device address - used to set "Message Destination" in ION communications.
     /// </summary>
-    public uint MessageDestination { get; set; } = 0x8000FFFF;
+    public uint MessageDestination { get; set; } = IONNetworkLayer.BroadcastAddress;
 
     /// <summary>
     /// Gets the current message identifier.
